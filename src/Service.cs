@@ -326,7 +326,7 @@ public static class Patches
         return items.Where(item => item != null && item.itemProperties != Content.VirtualItem).ToArray();
     }
     [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.SaveItemsInShip)), HarmonyTranspiler]
-    static IEnumerable<CodeInstruction> ExcludeVirtualFromSave(IEnumerable<CodeInstruction> source)
+    internal static IEnumerable<CodeInstruction> ExcludeVirtualFromSave(IEnumerable<CodeInstruction> source)
     {
         bool found = false;
         foreach (CodeInstruction instruction in source)
