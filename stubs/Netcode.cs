@@ -26,6 +26,8 @@ public sealed class CustomMessagingManager {
   internal CustomMessagingManager(NetworkManager network){this.network=network;}
   public void RegisterNamedMessageHandler(string name,HandleNamedMessageDelegate callback)=>handlers[name]=callback;
   public void UnregisterNamedMessageHandler(string name)=>handlers.Remove(name);
+  /// <summary>A message from a remote client reaches this host.</summary>
+  public void Receive(ulong senderClientId,string name,FastBufferWriter messageStream){ if(handlers.TryGetValue(name,out var handler)) handler(senderClientId,new FastBufferReader(messageStream.ToArray())); }
   public void SendNamedMessage(string name,ulong clientId,FastBufferWriter messageStream,NetworkDelivery networkDelivery=NetworkDelivery.ReliableSequenced){
     if(clientId!=network.LocalClientId){ SentToOthers[name]=SentToOthers.GetValueOrDefault(name)+1; return; }
     if(handlers.TryGetValue(name,out var handler)) handler(network.LocalClientId,new FastBufferReader(messageStream.ToArray()));
