@@ -45,31 +45,28 @@ public sealed class ManualLogSource {
 }
 }
 namespace BepInEx.Configuration {
-public abstract class AcceptableValueBase { public abstract object Clamp(object value); public abstract string ToDescriptionString(); }
+public abstract class AcceptableValueBase { public abstract object Clamp(object value); }
 public sealed class AcceptableValueRange<T> : AcceptableValueBase where T:IComparable {
   public T MinValue { get; } public T MaxValue { get; }
   public AcceptableValueRange(T minValue,T maxValue){MinValue=minValue;MaxValue=maxValue;}
   public override object Clamp(object value)=>MinValue.CompareTo(value)>0?MinValue:MaxValue.CompareTo(value)<0?MaxValue:value;
-  public override string ToDescriptionString()=>$"# Acceptable value range: From {Text(MinValue)} to {Text(MaxValue)}";
-  static string Text(object v)=>Convert.ToString(v,CultureInfo.InvariantCulture);
 }
 public sealed class ConfigDescription {
   public string Description { get; } public AcceptableValueBase AcceptableValues { get; }
   public ConfigDescription(string description,AcceptableValueBase acceptableValues=null){Description=description;AcceptableValues=acceptableValues;}
 }
 public abstract class ConfigEntryBase {
-  internal string Section,Key; internal ConfigDescription Description; internal object Default; internal abstract object Boxed { get; set; }
+  internal string Section,Key; internal ConfigDescription Description; internal abstract object Boxed { get; set; }
 }
 public sealed class ConfigEntry<T> : ConfigEntryBase {
   readonly ConfigFile file; T value;
   internal ConfigEntry(ConfigFile file){this.file=file;}
   /// <summary>Clamped to the entry's range; a change is saved at once.</summary>
-  public T Value { get=>value; set { var clamped=(T)(Description.AcceptableValues?.Clamp(value)??value); if(Equals(clamped,this.value)) return; this.value=clamped; file.Changed(); } }
+  public T Value { get=>value; set { var clamped=(T)(Description.AcceptableValues?.Clamp(value)??value); if(Equals(clamped,this.value)) return; this.value=clamped; file.Save(); } }
   internal override object Boxed { get=>value; set=>this.value=(T)(Description.AcceptableValues?.Clamp(value)??value); }
 }
 public sealed class ConfigFile {
   readonly string path; readonly BepInPlugin owner; readonly Dictionary<(string,string),string> stored=new(); readonly List<ConfigEntryBase> entries=new();
-  public bool SaveOnConfigSet { get; set; }=true;
   public ConfigFile(string configPath,bool saveOnInit,BepInPlugin ownerMetadata=null){
     path=configPath; owner=ownerMetadata; string section="";
     if(!File.Exists(path)){ if(saveOnInit) Save(); return; }
@@ -81,12 +78,11 @@ public sealed class ConfigFile {
   public ConfigEntry<T> Bind<T>(string section,string key,T defaultValue,string description)=>Bind(section,key,defaultValue,new ConfigDescription(description));
   /// <summary>Reads the value from the file where it parses, else takes the default; either is clamped to the range.</summary>
   public ConfigEntry<T> Bind<T>(string section,string key,T defaultValue,ConfigDescription configDescription=null){
-    var entry=new ConfigEntry<T>(this){Section=section,Key=key,Description=configDescription??new(""),Default=defaultValue};
+    var entry=new ConfigEntry<T>(this){Section=section,Key=key,Description=configDescription??new("")};
     entry.Boxed=defaultValue;
     if(stored.TryGetValue((section,key),out var text)) try { entry.Boxed=Convert.ChangeType(text,typeof(T),CultureInfo.InvariantCulture); } catch(FormatException) {}
-    entries.Add(entry); Changed(); return entry;
+    entries.Add(entry); Save(); return entry;
   }
-  internal void Changed(){ if(SaveOnConfigSet) Save(); }
   public void Save(){
     Directory.CreateDirectory(Path.GetDirectoryName(path));
     using var w=new StreamWriter(path);
@@ -94,12 +90,9 @@ public sealed class ConfigFile {
     foreach(var group in entries.GroupBy(e=>e.Section)){
       w.Write($"\n[{group.Key}]\n");
       foreach(var e in group){
-        w.Write($"\n## {e.Description.Description}\n# Setting type: {e.Default.GetType().Name}\n# Default value: {Text(e.Default)}\n");
-        if(e.Description.AcceptableValues!=null) w.Write(e.Description.AcceptableValues.ToDescriptionString()+"\n");
-        w.Write($"{e.Key} = {Text(e.Boxed)}\n");
+        w.Write($"\n## {e.Description.Description}\n{e.Key} = {Convert.ToString(e.Boxed,CultureInfo.InvariantCulture)}\n");
       }
     }
   }
-  static string Text(object v)=>Convert.ToString(v,CultureInfo.InvariantCulture);
 }
 }

@@ -35,7 +35,7 @@ public class TerminalNode : ScriptableObject {
   public string displayText; public bool clearPreviousText,isConfirmationNode,overrideOptions; public int maxCharactersToType,buyItemIndex=-1,itemCost;
   public CompatibleNoun[] terminalOptions=Array.Empty<CompatibleNoun>();
 }
-/// <summary>specialNodes: 0 the answer to an unknown word, 1 the answer to too few credits.</summary>
+/// <summary>specialNodes[0]: the answer to an unknown word.</summary>
 public class TerminalNodesList : ScriptableObject { public TerminalKeyword[] allKeywords; public List<TerminalNode> specialNodes=new(); }
 public class Terminal : NetworkBehaviour {
   public TerminalNodesList terminalNodes; public Item[] buyableItemsList; public int groupCredits; public readonly List<int> orderedItemsFromTerminal=new();
@@ -52,11 +52,7 @@ public class Terminal : NetworkBehaviour {
       playerDefinedAmount=words.Length>2&&int.TryParse(words[2],out int amount)?Math.Clamp(amount,1,10):1;
     } else if(node==null&&first!=null) node=first.specialKeywordResult;
     node??=terminalNodes.specialNodes[0];
-    if(node.buyItemIndex>=0&&!node.isConfirmationNode){
-      int cost=node.itemCost*playerDefinedAmount;
-      if(cost>groupCredits) node=terminalNodes.specialNodes[1];
-      else { groupCredits-=cost; orderedItemsFromTerminal.AddRange(Enumerable.Repeat(node.buyItemIndex,playerDefinedAmount)); }
-    }
+    if(node.buyItemIndex>=0&&!node.isConfirmationNode){ groupCredits-=node.itemCost*playerDefinedAmount; orderedItemsFromTerminal.AddRange(Enumerable.Repeat(node.buyItemIndex,playerDefinedAmount)); }
     currentNode=node;
     return TextPostProcess(node.displayText,node);
   }
@@ -153,7 +149,7 @@ public class PlayerControllerB : NetworkBehaviour {
   public void SwitchToItemSlot(int slot,GrabbableObject fillSlotWithItem=null){
     if(fillSlotWithItem!=null) ItemSlots[slot]=fillSlotWithItem;
     var (previous,next)=(currentlyHeldObjectServer,slot==50?ItemOnlySlot:ItemSlots[slot]);
-    currentItemSlot=slot; currentlyHeldObjectServer=next; isHoldingObject=next!=null; twoHanded=next!=null&&next.itemProperties.twoHanded;
+    currentItemSlot=slot; currentlyHeldObjectServer=next; isHoldingObject=next!=null;
     if(previous!=null&&previous!=next) previous.PocketItem();
     if(next!=null){next.isPocketed=false;next.EquipItem();}
   }
@@ -234,7 +230,7 @@ public static class Ship {
     ask.terminalOptions=new[]{new CompatibleNoun(confirm,Node("Ordered [variableAmount] pro-flashlights. Your new balance is [playerCredits].\n\n",0,25)),new CompatibleNoun(deny,Node("Cancelled order.\n\n"))};
     buy.compatibleNouns=new[]{new CompatibleNoun(noun,ask)}; info.compatibleNouns=new[]{new CompatibleNoun(noun,Node("A brighter flashlight with a longer battery life.\n\n"))};
     var list=ScriptableObject.CreateInstance<TerminalNodesList>(); list.allKeywords=new[]{buy,info,confirm,deny,store,noun};
-    list.specialNodes.Add(Node("[There was no action supplied with the word.]\n\n")); list.specialNodes.Add(Node("You could not afford these items!\nYour balance is [playerCredits].\n\n"));
+    list.specialNodes.Add(Node("[There was no action supplied with the word.]\n\n"));
     return list;
   }
 }

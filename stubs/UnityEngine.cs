@@ -13,7 +13,7 @@ public struct Vector3 {
   public static Vector3 operator-(Vector3 a,Vector3 b)=>new(a.x-b.x,a.y-b.y,a.z-b.z);
   public static float Distance(Vector3 a,Vector3 b){var d=a-b;return MathF.Sqrt(d.x*d.x+d.y*d.y+d.z*d.z);}
 }
-public struct Quaternion { public float x,y,z,w; public static Quaternion identity=>new(){w=1}; }
+public struct Quaternion { public float w; public static Quaternion identity=>new(){w=1}; }
 public struct Color { public float r,g,b,a; public Color(float r,float g,float b,float a=1){this.r=r;this.g=g;this.b=b;this.a=a;} }
 public static class Mathf { public static bool Approximately(float a,float b)=>MathF.Abs(b-a)<MathF.Max(1E-06f*MathF.Max(MathF.Abs(a),MathF.Abs(b)),1.1E-44f); }
 public static class Time { public static float realtimeSinceStartup{get;internal set;} public static float deltaTime{get;internal set;} }
@@ -118,7 +118,7 @@ public class Component : Object {
 public sealed class Transform : Component {
   Transform up; internal readonly List<Transform> children=new();
   public Vector3 localPosition; public Quaternion localRotation=Quaternion.identity; public Vector3 localScale=Vector3.one;
-  public Transform parent { get=>up; set=>SetParent(value); }
+  public Transform parent=>up;
   public Vector3 position { get=>up==null?localPosition:up.position+localPosition; set=>localPosition=up==null?value:value-up.position; }
   public void SetParent(Transform value){up?.children.Remove(this);up=value;value?.children.Add(this);}
 }
@@ -179,8 +179,8 @@ public class AudioSource : Behaviour {
 public class Shader : Object { public static Shader Find(string name)=>new(){name=name}; }
 public class Texture : Object {}
 public class Texture2D : Texture {
-  public readonly int width,height; Color[] pixels;
-  public Texture2D(int width,int height){this.width=width;this.height=height;pixels=new Color[width*height];}
+  Color[] pixels;
+  public Texture2D(int width,int height){pixels=new Color[width*height];}
   public void SetPixels(Color[] colors){pixels=(Color[])colors.Clone();}
   public void Apply(){}
 }
