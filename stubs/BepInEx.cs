@@ -89,9 +89,7 @@ public sealed class ConfigFile {
     if(owner!=null) w.Write($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n");
     foreach(var group in entries.GroupBy(e=>e.Section)){
       w.Write($"\n[{group.Key}]\n");
-      foreach(var e in group){
-        w.Write($"\n## {e.Description.Description}\n{e.Key} = {Convert.ToString(e.Boxed,CultureInfo.InvariantCulture)}\n");
-      }
+      foreach(var e in group) w.Write($"\n## {e.Description.Description}\n{e.Key} = {Convert.ToString(e.Boxed,CultureInfo.InvariantCulture)}\n");
     }
   }
 }

@@ -96,17 +96,16 @@ public class FlashlightItem : GrabbableObject {
     playerHeldBy.ChangeHelmetLight(flashlightTypeID,on);
   }
   void Bulb(bool on){flashlightBulb.enabled=on;flashlightBulbGlow.enabled=on;}
+  /// <summary>Switches the holder's helmet light off where this flashlight drives it.</summary>
+  void LeaveHelmet(){ if(playerHeldBy!=null&&playerHeldBy.pocketedFlashlight==this){playerHeldBy.pocketedFlashlight=null;playerHeldBy.helmetLight.enabled=false;} }
   [MethodImpl(MethodImplOptions.NoInlining)]
   public override void PocketItem(){ base.PocketItem(); if(isBeingUsed) SwitchFlashlight(true); }
   public override void EquipItem(){
-    base.EquipItem();
-    if(playerHeldBy.pocketedFlashlight==this){playerHeldBy.pocketedFlashlight=null;playerHeldBy.helmetLight.enabled=false;}
-    Bulb(isBeingUsed);
+    base.EquipItem(); LeaveHelmet(); Bulb(isBeingUsed);
   }
   [MethodImpl(MethodImplOptions.NoInlining)]
   public override void DiscardItem(){
-    if(playerHeldBy!=null&&playerHeldBy.pocketedFlashlight==this){playerHeldBy.pocketedFlashlight=null;playerHeldBy.helmetLight.enabled=false;}
-    base.DiscardItem(); Bulb(isBeingUsed);
+    LeaveHelmet(); base.DiscardItem(); Bulb(isBeingUsed);
   }
   public override void UseUpBatteries(){SwitchFlashlight(false);}
 }
