@@ -68,14 +68,14 @@ public static class Content {
         if(!field.IsInitOnly) field.SetValue(target,field.GetValue(source));
     // Root colliders move to the network root. Only box, sphere and capsule colliders are handled;
     // any other type throws before Ready is set, so nothing gets registered.
-    foreach(var source2 in visual.GetComponents<Collider>()){
+    foreach(var rootCollider in visual.GetComponents<Collider>()){
       Collider copied=null;
-      if(source2 is BoxCollider b){ var c=prefab.AddComponent<BoxCollider>(); c.center=b.center; c.size=b.size; copied=c; }
-      else if(source2 is SphereCollider sp){ var c=prefab.AddComponent<SphereCollider>(); c.center=sp.center; c.radius=sp.radius; copied=c; }
-      else if(source2 is CapsuleCollider cap){ var c=prefab.AddComponent<CapsuleCollider>(); c.center=cap.center; c.radius=cap.radius; c.height=cap.height; c.direction=cap.direction; copied=c; }
-      if(!copied) throw new System.NotSupportedException("Unexpected professional-light root collider: "+source2.GetType().Name);
-      copied.isTrigger=source2.isTrigger; copied.sharedMaterial=source2.sharedMaterial; copied.enabled=source2.enabled;
-      Object.DestroyImmediate(source2);
+      if(rootCollider is BoxCollider b){ var c=prefab.AddComponent<BoxCollider>(); c.center=b.center; c.size=b.size; copied=c; }
+      else if(rootCollider is SphereCollider sp){ var c=prefab.AddComponent<SphereCollider>(); c.center=sp.center; c.radius=sp.radius; copied=c; }
+      else if(rootCollider is CapsuleCollider cap){ var c=prefab.AddComponent<CapsuleCollider>(); c.center=cap.center; c.radius=cap.radius; c.height=cap.height; c.direction=cap.direction; copied=c; }
+      if(!copied) throw new System.NotSupportedException("Unexpected professional-light root collider: "+rootCollider.GetType().Name);
+      copied.isTrigger=rootCollider.isTrigger; copied.sharedMaterial=rootCollider.sharedMaterial; copied.enabled=rootCollider.enabled;
+      Object.DestroyImmediate(rootCollider);
     }
     // Removing the child's FlashlightItem and NetworkObject leaves the root as the only grabbable
     // and network identity.

@@ -55,13 +55,13 @@ public sealed class Plugin : BaseUnityPlugin {
     // The default of 14/13 is about 1.077 times the stock brightness.
     Brightness=Config.Bind("照明","亮度倍率",14f/13f,new ConfigDescription("相对于原版专业手电的亮度；手持和工具槽照明均生效。",new AcceptableValueRange<float>(1f,6f)));
     BeamRange=Config.Bind("照明","距离倍率",1.1f,new ConfigDescription("相对于原版专业手电的照明距离。",new AcceptableValueRange<float>(1f,2f)));
-    var lighting=Config.Bind("照明","参数版本",0,"用于一次性更新旧版默认照明参数。无需手动修改。");
+    var lightingVersion=Config.Bind("照明","参数版本",0,"用于一次性更新旧版默认照明参数。无需手动修改。");
     // Runs once per config file, then the version value is set to 1 and saved.
-    if(lighting.Value<1){
+    if(lightingVersion.Value<1){
       // Apply only the old preview's stock constructor defaults, never a user's deliberately chosen value.
       if(Mathf.Approximately(Brightness.Value,2.5f)) Brightness.Value=14f/13f;
       if(Mathf.Approximately(BeamRange.Value,1.35f)) BeamRange.Value=1.1f;
-      lighting.Value=1; Config.Save();
+      lightingVersion.Value=1; Config.Save();
     }
     var harmony=new Harmony(Guid);
     if(!DawnCompatibility.Install(harmony)) return;
