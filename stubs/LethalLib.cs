@@ -18,7 +18,7 @@ public static class NetworkPrefabs {
 public static class Items {
   sealed record ShopItem(Item Item,TerminalNode Buy,TerminalNode Receipt,TerminalNode Info,int Price);
   static readonly List<ShopItem> shop=new(); static readonly List<Item> plain=new();
-  public static void RegisterShopItem(Item shopItem,TerminalNode buyNode1,TerminalNode buyNode2,TerminalNode itemInfo,int price)=>shop.Add(new(shopItem,buyNode1,buyNode2,itemInfo,price));
+  public static void RegisterShopItem(Item shopItem,TerminalNode buyNode,TerminalNode receiptNode,TerminalNode itemInfo,int price)=>shop.Add(new(shopItem,buyNode,receiptNode,itemInfo,price));
   public static void RegisterItem(Item plainItem)=>plain.Add(plainItem);
   [HarmonyPatch(typeof(StartOfRound),"Awake"),HarmonyPostfix]
   static void AddToRound(StartOfRound __instance){

@@ -8,14 +8,14 @@ public class JobTests {
   static float HD(Light light)=>light.GetComponent<HDAdditionalLightData>().intensity;
   static GrabbableObject Stock=>Host.Spawned.First(i=>i.itemProperties.itemName=="Pro-flashlight");
 
-  [Fact] public void J1_FirstStartWritesTheDefaultSettingsAndAppliesThePatches(){
+  [Fact] public void FirstStartWritesTheDefaultSettingsAndAppliesThePatches(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start();
     var cfg=File.ReadAllText(Cfg);
     foreach(var line in new[]{"本体价格 = 500","亮度倍率 = 1.0769231","距离倍率 = 1.1","参数版本 = 1"}) Assert.Contains(line,cfg);
     Assert.Equal(13,Harmony.GetAllPatchedMethods().Count(m=>Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid)));
   }
-  [Fact] public void J1_OldDefaultsMoveOnceWhileChosenValuesStayAndRangesClamp(){
+  [Fact] public void OldDefaultsMoveOnceWhileChosenValuesStayAndRangesClamp(){
     if(Isolated.Elsewhere(this)) return;
     Directory.CreateDirectory(Path.GetDirectoryName(Cfg));
     File.WriteAllText(Cfg,"[商店]\n本体价格 = 0\n[照明]\n亮度倍率 = 3\n距离倍率 = 1.35\n参数版本 = 0\n");
@@ -26,7 +26,7 @@ public class JobTests {
     new GameObject("SecondStart").AddComponent<Plugin>();
     Assert.Equal((2.5f,1.35f),(Plugin.Brightness.Value,Plugin.BeamRange.Value));
   }
-  [Fact] public void J2_RoundStartBuildsBothItemsFromTheStockProFlashlight(){
+  [Fact] public void RoundStartBuildsBothItemsFromTheStockProFlashlight(){
     if(Isolated.Elsewhere(this)) return;
     var round=Host.Start();
     Assert.Contains("[Info   :无尽手电筒] Registered infinity flashlight source and virtual light",Host.Log.ToString());
@@ -48,7 +48,7 @@ public class JobTests {
     var source=Host.Source(); Engine.Frame();
     Assert.All(source.GetComponentsInChildren<Renderer>(true),r=>Assert.Equal("WELVOTO_InfinityStars",r.sharedMaterial.name));
   }
-  [Fact] public void J2_WithoutAProFlashlightTheErrorIsLoggedAndTheNextRoundStartRetries(){
+  [Fact] public void WithoutAProFlashlightTheErrorIsLoggedAndTheNextRoundStartRetries(){
     if(Isolated.Elsewhere(this)) return;
     Host.Load();
     var bare=new GameObject("EmptyRound"); bare.SetActive(false);
@@ -59,7 +59,7 @@ public class JobTests {
     var next=Ship.Load();
     Assert.True(Content.Ready); Assert.Contains(Content.SourceItem,next.allItemsList.itemsList); Assert.Contains(Content.VirtualItem,next.allItemsList.itemsList);
   }
-  [Fact] public void J3_TheTerminalSellsTheSourceUnderItsNameAndAliases(){
+  [Fact] public void TheTerminalSellsTheSourceUnderItsNameAndAliases(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var terminal=Host.Terminal;
     Assert.Contains("\n* 无尽手电筒 (Infinity)  //  Price: $500\n",terminal.Submit("store"));
@@ -72,7 +72,7 @@ public class JobTests {
     Assert.Equal(terminal.terminalNodes.specialNodes[0].displayText,terminal.Submit("buy infinty"));
     Assert.Same(Content.SourceItem,Ship.Deliver().Single().itemProperties);
   }
-  [Fact] public void J4_UsingTheHeldSourceGivesALitVirtualLightInTheToolSlotOnce(){
+  [Fact] public void UsingTheHeldSourceGivesALitVirtualLightInTheToolSlotOnce(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var player=Host.Local;
     var light=Host.Claim();
@@ -83,7 +83,7 @@ public class JobTests {
     Assert.Contains("[tip] 工具栏已满: 工具栏已有“无尽手电筒”",Host.Log.ToString());
     Assert.Same(light,player.ItemOnlySlot); Assert.Equal(count,Host.Spawned.Count());
   }
-  [Fact] public void J4_RequestsAreRefusedFarAwayOrWhenDead(){
+  [Fact] public void RequestsAreRefusedFarAwayOrWhenDead(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var player=Host.Local; var source=Host.Source();
     source.transform.position=new Vector3(3.3f,0,0); Service.Request(source); Engine.Run(1);
@@ -93,7 +93,7 @@ public class JobTests {
     player.isPlayerDead=false; Service.Request(source); Engine.Run(1);
     Assert.Same(Host.Virtual.Single(),player.ItemOnlySlot);
   }
-  [Fact] public void J4_ARepeatedRequestKeepsAFreshUnheldGrantReplacesAnOlderOneAndAnUnheldGrantGoesAfter10s(){
+  [Fact] public void ARepeatedRequestKeepsAFreshUnheldGrantReplacesAnOlderOneAndAnUnheldGrantGoesAfter10s(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var player=Host.Local; var source=Host.Source();
     player.isGrabbingObjectAnimation=true;
@@ -107,13 +107,13 @@ public class JobTests {
     player.isGrabbingObjectAnimation=false; Service.Request(source); Engine.Run(1);
     Assert.Same(Host.Virtual.Single(),player.ItemOnlySlot);
   }
-  [Fact] public void J5_TheVirtualLightsBatteryStaysFull(){
+  [Fact] public void TheVirtualLightsBatteryStaysFull(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var light=Host.Claim();
     light.insertedBattery.charge=.3f; Engine.Run(120);
     Assert.Equal((1f,false,true),(light.insertedBattery.charge,light.insertedBattery.empty,light.isBeingUsed));
   }
-  [Fact] public void J6_AVirtualLightVanishesWhenDroppedOnDeathOrWhenItsHolderLeaves(){
+  [Fact] public void AVirtualLightVanishesWhenDroppedOnDeathOrWhenItsHolderLeaves(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var player=Host.Local;
     var dropped=Host.Claim(); ulong id=dropped.NetworkObjectId;
@@ -126,14 +126,14 @@ public class JobTests {
     Assert.NotNull(dead); player.KillPlayer(); Engine.Run(1);
     Assert.False(dead); Assert.Empty(Host.Virtual);
   }
-  [Fact] public void J6_AReleaseFromAClientWithoutTheLeaseIsIgnored(){
+  [Fact] public void AReleaseFromAClientWithoutTheLeaseIsIgnored(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var light=Host.Claim(); var messages=NetworkManager.Singleton.CustomMessagingManager;
     void Release(ulong client){ using var w=new FastBufferWriter(8,Allocator.Temp); w.WriteValueSafe(light.NetworkObjectId); messages.Receive(client,"welvoto.infinity.release.v1",w); Engine.Run(1); }
     Release(1); Assert.Same(light,Host.Local.ItemOnlySlot);
     Release(0); Assert.False(light); Assert.Null(Host.Local.ItemOnlySlot); Assert.Equal(1,messages.SentToOthers["welvoto.infinity.clear.v1"]);
   }
-  [Fact] public void J7_OnlyTheIntendedOwnerMayGrabTheVirtualLight(){
+  [Fact] public void OnlyTheIntendedOwnerMayGrabTheVirtualLight(){
     if(Isolated.Elsewhere(this)) return;
     var round=Host.Start(); var (player,other)=(Host.Local,round.allPlayerScripts[1]);
     player.isGrabbingObjectAnimation=true; Service.Request(Host.Source()); Engine.Frame();
@@ -143,7 +143,7 @@ public class JobTests {
     var stock=Stock; other.GrabObjectServerRpc(new NetworkObjectReference(stock.NetworkObject));
     Assert.Same(other,stock.playerHeldBy); Assert.Equal(1ul,stock.NetworkObject.OwnerClientId);
   }
-  [Fact] public void J8_TheHelmetLightIsBoostedOnlyWhileTheVirtualLightShinesFromTheToolSlot(){
+  [Fact] public void TheHelmetLightIsBoostedOnlyWhileTheVirtualLightShinesFromTheToolSlot(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var player=Host.Local; var helmet=player.allHelmetLights[0];
     void Boosted(bool on){ Engine.Frame(); Assert.Equal(on?400*14/13f:400,HD(helmet),2); Assert.Equal(on?44:40,helmet.range,2); Assert.Equal(1,helmet.intensity); }
@@ -159,7 +159,7 @@ public class JobTests {
     player.SwitchToItemSlot(50); Boosted(false); player.SwitchToItemSlot(0); Boosted(true);
     player.KillPlayer(); Boosted(false);
   }
-  [Fact] public void J8_ABoostFollowsAHelmetLightChangeAndAStockFlashlightStaysNative(){
+  [Fact] public void ABoostFollowsAHelmetLightChangeAndAStockFlashlightStaysNative(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(); var player=Host.Local; var (pro,plain)=(player.allHelmetLights[0],player.allHelmetLights[1]);
     var stock=Stock; stock.transform.position=player.transform.position; player.BeginGrabObject();
@@ -171,13 +171,13 @@ public class JobTests {
     player.ChangeHelmetLight(0); Engine.Run(1);
     Assert.Equal((250f,25f),(HD(plain),plain.range)); Assert.Equal(400*14/13f,HD(pro),2); Assert.Equal(44,pro.range,2);
   }
-  [Fact] public void J9_TheShipSaveLeavesVirtualLightsOutAndKeepsEverythingElse(){
+  [Fact] public void TheShipSaveLeavesVirtualLightsOutAndKeepsEverythingElse(){
     if(Isolated.Elsewhere(this)) return;
     var round=Host.Start(); Host.Claim();
     GameNetworkManager.Instance.SaveItemsInShip();
     Assert.Equal(new[]{round.allItemsList.itemsList[0],Content.SourceItem},GameNetworkManager.Instance.shipItemSaveData.Select(i=>round.allItemsList.itemsList[i]));
   }
-  [Fact] public void J10_DawnLib0927GivesDistinctKeysAndItsSaveLeavesTheVirtualLightOut(){
+  [Fact] public void DawnLib0927GivesDistinctKeysAndItsSaveLeavesTheVirtualLightOut(){
     if(Isolated.Elsewhere(this)) return;
     Host.Start(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory,"plugins","com.github.teamxiaolan.dawnlib.dll")));
     Host.Claim(); GameNetworkManager.Instance.SaveItemsInShip();
@@ -186,7 +186,7 @@ public class JobTests {
     Assert.Contains("Item key items:infinity_source frozen",log); Assert.Contains("Item key items:infinity_virtual frozen",log);
     Assert.Contains("Saved items: items:pro_flashlight, items:infinity_source\n",log);
   }
-  [Fact] public void J10_AnyOtherDawnLibVersionLeavesTheModuleOff(){
+  [Fact] public void AnyOtherDawnLibVersionLeavesTheModuleOff(){
     if(Isolated.Elsewhere(this)) return;
     var name=new AssemblyName("com.github.teamxiaolan.dawnlib"){Version=new Version(0,9,28,0)};
     var other=AssemblyBuilder.DefineDynamicAssembly(name,AssemblyBuilderAccess.Run);
