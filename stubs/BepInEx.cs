@@ -62,7 +62,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase {
   readonly ConfigFile file; T value;
   internal ConfigEntry(ConfigFile file){this.file=file;}
   /// <summary>Clamped to the entry's range; a change is saved at once.</summary>
-  public T Value { get=>value; set { var clamped=(T)(Description.AcceptableValues?.Clamp(value)??value); if(Equals(clamped,this.value)) return; this.value=clamped; file.Save(); } }
+  public T Value { get=>value; set { var old=this.value; Boxed=value; if(!Equals(old,this.value)) file.Save(); } }
   internal override object Boxed { get=>value; set=>this.value=(T)(Description.AcceptableValues?.Clamp(value)??value); }
 }
 public sealed class ConfigFile {
